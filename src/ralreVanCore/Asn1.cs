@@ -511,7 +511,7 @@ namespace ralreVan
 
                 for (var i = 0; i < states.Length; i++)
                 {
-                    states[i] = bits[i] ? state : ComponentState.Ok;
+                    states[i] = bits[i] ? state : ComponentState.None;
                 }
 
                 return states;

@@ -26,6 +26,8 @@ namespace ralreVan
         private static extern Boolean HidD_GetPreparsedData(IntPtr handle, out IntPtr preparsedData);
         [DllImport("hid.dll", SetLastError = true)]
         private static extern Int32 HidP_GetCaps(IntPtr preparsedData, ref HIDP_CAPS Capabilities);
+        [DllImport("hid.dll", SetLastError = true)]
+        private static extern Boolean HidD_GetProductString(IntPtr handle, IntPtr buffer, UInt32 bufferLength);
         internal struct HIDP_CAPS
         {
             public Int16 usage;
@@ -158,6 +160,17 @@ namespace ralreVan
                     buffer.Dispose();
                     buffer = null;
                 }
+            }
+
+            public bool GetProductString(out string text)
+            {
+                if (HidD_GetProductString(handle, buffer.Handle, (uint)buffer.Capacity))
+                {
+                    text = Marshal.PtrToStringUni(buffer.Handle);
+                    return true;
+                }
+                text = "";
+                return false;
             }
 
             public override string ToString()
