@@ -86,11 +86,7 @@ namespace ralreVan
 
         public static bool WriteOtpMemory(Device device, int millisecondsTimeout, string filePath, out ErrorCode errorCode)
         {
-            return Run(millisecondsTimeout, () =>
-            {
-                byte[] fileBytes;
-                return TryReadFile(filePath, out fileBytes) ? WriteOtpMemory(device, fileBytes) : ErrorCode.InvalidFile;
-            }, out errorCode);
+            return Run(millisecondsTimeout, () => WriteOtpMemory(device, ReadFile(filePath)), out errorCode);
         }
 
         public static bool WriteOtpMemory(Device device, int millisecondsTimeout, byte[] fileBytes, out ErrorCode errorCode)
@@ -105,11 +101,7 @@ namespace ralreVan
 
         public static bool DownloadFirmware(Device device, int millisecondsTimeout, string filePath, ProgressEventHandler eventHandler, out ErrorCode errorCode)
         {
-            return Run(millisecondsTimeout, () =>
-            {
-                byte[] fileBytes;
-                return TryReadFile(filePath, out fileBytes) ? DownloadFirmware(device, fileBytes, eventHandler) : ErrorCode.InvalidFile;
-            }, out errorCode);
+            return Run(millisecondsTimeout, () => DownloadFirmware(device, ReadFile(filePath), eventHandler), out errorCode);
         }
 
         public static bool DownloadFirmware(Device device, int millisecondsTimeout, byte[] fileBytes, ProgressEventHandler eventHandler, out ErrorCode errorCode)
@@ -187,17 +179,18 @@ namespace ralreVan
             }
         }
 
-        private static bool TryReadFile(string filePath, out byte[] fileBytes)
+        /// <summary>
+        /// Reads a file; null when it cannot be read, which the callers answer with <see cref="ErrorCode.InvalidFile"/>.
+        /// </summary>
+        private static byte[] ReadFile(string filePath)
         {
             try
             {
-                fileBytes = File.ReadAllBytes(filePath);
-                return true;
+                return File.ReadAllBytes(filePath);
             }
             catch (Exception)
             {
-                fileBytes = null;
-                return false;
+                return null;
             }
         }
 
