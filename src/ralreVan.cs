@@ -135,7 +135,13 @@ namespace ralreVan
 
             public override int GetHashCode()
             {
-                return this.bytes.GetHashCode();
+                int hash = 0;
+                foreach (var value in this.bytes)
+                {
+                    hash = (hash * 31) + value;
+                }
+
+                return hash;
             }
 
             public override string ToString()
@@ -252,7 +258,7 @@ namespace ralreVan
 
                 public override int GetHashCode()
                 {
-                    return this.ToString().GetHashCode();
+                    return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.ToString());
                 }
 
                 public override string ToString()
@@ -407,6 +413,31 @@ namespace ralreVan
                     public IEnumerator<IOtpMemoryField> GetEnumerator()
                     {
                         return ((IEnumerable<IOtpMemoryField>)this.fields).GetEnumerator();
+                    }
+
+                    public override bool Equals(object obj)
+                    {
+                        var other = obj as IOtpMemoryFields;
+                        if (other == null || other.Count != this.Count)
+                        {
+                            return false;
+                        }
+
+                        foreach (var field in this.fields)
+                        {
+                            IOtpMemoryField match;
+                            if (!other.TryFind(field.Id, out match) || !field.Equals(match))
+                            {
+                                return false;
+                            }
+                        }
+
+                        return true;
+                    }
+
+                    public override int GetHashCode()
+                    {
+                        return this.Count;
                     }
 
                     public override string ToString()
@@ -658,6 +689,7 @@ namespace ralreVan
                         }
                         catch (Exception)
                         {
+                            this.Valid = false;
                         }
 
                     }
@@ -692,6 +724,10 @@ namespace ralreVan
                 {
                     var length = this.Handler.ReadByte();
                     var bytes = this.Handler.ReadBytes(length);
+                    if (bytes.Length != length)
+                    {
+                        throw new EndOfStreamException();
+                    }
 
                     return Encoding.ASCII.GetString(bytes);
                 }
@@ -727,8 +763,9 @@ namespace ralreVan
 
                             return true;
                         }
-                        else
+                        else if (line.Trim().Length != 0)
                         {
+                            this.Valid = false;
                             field = null;
                             return false;
                         }

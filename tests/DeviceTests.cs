@@ -11,9 +11,9 @@ namespace ralreVan.Tests
     {
         private const string DeviceInformationAnswer = "EF 1E 40 02 00 00 6C 18 A0 16 84 01 02 85 01 07 86 03 4D 58 42 87 03 31 2E 30 8A 04 00 01 E2 40";
 
-        private static Device Mcu(string instance)
+        private static Device Mcu(string instance, string answer = DeviceInformationAnswer)
         {
-            File.WriteAllBytes(Path.Combine(Bus.Attach(instance, 0x1536, 0x0101), "info"), Bus.Hex(DeviceInformationAnswer));
+            File.WriteAllBytes(Path.Combine(Bus.Attach(instance, 0x1536, 0x0101), "info"), Bus.Hex(answer));
             return Bus.Find(instance, 0x1536, 0x0101);
         }
 
@@ -67,6 +67,10 @@ namespace ralreVan.Tests
             Assert.Equal("0x0001E240", information.SerialNumber);
             Assert.Equal("MXB", information.HardwareIdentifier);
             Assert.Equal("1.0", information.HardwareVersion);
+            Assert.Equal(new Version(2, 7), information.FirmwareVersion);
+
+            Assert.True(Mcu("MCU4", "EF 21 40 02 00 00 6C 1B A0 19 84 02 00 02 85 03 00 00 07 86 03 4D 58 42 87 03 31 2E 30 8A 04 00 01 E2 40").GetMcuInformation(5000, out information, out errorCode));
+            Assert.Equal("0x0001E240", information.SerialNumber);
             Assert.Equal(new Version(2, 7), information.FirmwareVersion);
         }
 

@@ -180,14 +180,9 @@ namespace Threads
 
             for (var i = events.Length - 1; i >= 0; i--)
             {
-                if (!events[i].WaitOne(millisecondsTimeout))
+                if (!events[i].WaitOne(Math.Max(0, millisecondsTimeout - (int)(DateTime.Now - begin).TotalMilliseconds)))
                 {
                     return false;
-                }
-
-                if ((DateTime.Now - begin).TotalMilliseconds >= millisecondsTimeout)
-                {
-                    return (i == 0);
                 }
             }
 

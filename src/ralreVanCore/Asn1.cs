@@ -48,7 +48,7 @@ namespace ralreVan
 
                         tag <<= 7;
                         octet = buffer[position++];
-                        tag += octet;
+                        tag += octet & 127;
 
                     }
                     while ((octet & 128) != 0);
@@ -68,14 +68,14 @@ namespace ralreVan
                     return;
                 }
 
-                int tag = this.Tag - 31;
+                int tag = this.Tag;
                 firstOctet |= 31;
                 buffer[position++] = firstOctet;
                 List<byte> extra = new List<byte>();
 
                 do
                 {
-                    extra.Insert(1, (byte)(tag));
+                    extra.Insert(0, (byte)((tag & 127) | (extra.Count == 0 ? 0 : 128)));
                     tag >>= 7;
                 }
                 while (tag != 0);
@@ -124,7 +124,7 @@ namespace ralreVan
                 int remaining = value;
                 List<byte> bytes = new List<byte>();
 
-                while (remaining != 0)
+                while (remaining != 0 && remaining != -1)
                 {
                     bytes.Insert(0, (byte)(remaining & 255));
                     remaining >>= 8;
@@ -138,6 +138,11 @@ namespace ralreVan
                 if (value > 0 && bytes.Count < 4 && (bytes[0] & 128) == 128)
                 {
                     bytes.Insert(0, 0);
+                }
+
+                if (value < 0 && (bytes.Count == 0 || (bytes[0] & 128) == 0))
+                {
+                    bytes.Insert(0, 255);
                 }
 
                 return bytes.ToArray();
@@ -274,7 +279,7 @@ namespace ralreVan
                 }
                 while (len != 0);
 
-                Buffer.BlockCopy(buffer, position + 1, buffer, position + lenBytes.Count, position - lengthBegin - 1);
+                Buffer.BlockCopy(buffer, lengthBegin + 1, buffer, lengthBegin + lenBytes.Count, position - lengthBegin - 1);
                 Array.Copy(lenBytes.ToArray(), 0, buffer, lengthBegin, lenBytes.Count);
                 position += lenBytes.Count - 1;
             }
@@ -558,8 +563,7 @@ namespace ralreVan
             switch (bytes.Length)
             {
                 case 1: return bytes[0];
-                case 2: return BitConverter.ToInt16(bytes, 0);
-                default: return BitConverter.ToInt32(bytes, 0);
+                default: return Tlv.DeserializeInt(bytes);
             }
         }
 

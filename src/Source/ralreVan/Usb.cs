@@ -297,7 +297,8 @@ namespace ralreVan
 
         private static int ParseHex(string path, string key)
         {
-            return Convert.ToInt32(path.Substring(path.ToLowerInvariant().IndexOf(key) + key.Length, 4), 16);
+            int index = path.ToLowerInvariant().IndexOf(key);
+            return index < 0 ? -1 : Convert.ToInt32(path.Substring(index + key.Length, 4), 16);
         }
 
         private static void OnPoll(object state)

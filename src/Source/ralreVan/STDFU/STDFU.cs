@@ -138,7 +138,12 @@ namespace ralreVan
                 using (Lock())
                 {
                     buffer.WriteBytes(0, values);
-                    return STDFU_Upload(ref handle, buffer.Handle, (uint)length, (ushort)blocks) == STDFU_NOERROR;
+                    if (STDFU_Upload(ref handle, buffer.Handle, (uint)length, (ushort)blocks) != STDFU_NOERROR)
+                    {
+                        return false;
+                    }
+                    buffer.ToBytes(0, length).CopyTo(values, 0);
+                    return true;
                 }
             }
 
