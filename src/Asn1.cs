@@ -33,7 +33,7 @@ namespace ralreVan
 
                 byte firstOctet = buffer[position++];
                 Class @class = (Class)(byte)(firstOctet >> 6);
-                bool isConstructed = (firstOctet & 32) == 0;
+                bool isPrimitive = (firstOctet & 32) == 0;
                 int tag = firstOctet & 31;
 
                 if (tag == 31)
@@ -54,7 +54,7 @@ namespace ralreVan
                     while ((octet & 128) != 0);
                 }
 
-                return new TlvIdentifier(@class, tag, !isConstructed);
+                return new TlvIdentifier(@class, tag, !isPrimitive);
             }
 
             public void Serialize(byte[] buffer, ref int position)
@@ -349,10 +349,10 @@ namespace ralreVan
 
         public static bool TryParseDeviceInformation(byte[] bytes, out DeviceInformation result)
         {
-            string firmwareVersion = null;
+            string hardwareVersion = null;
             string serial = null;
-            string type = null;
-            Version candidateVersion = null;
+            string hardwareIdentifier = null;
+            Version firmwareVersion = null;
 
             try
             {
@@ -372,26 +372,26 @@ namespace ralreVan
                                 if (item.Identifier.Tag == 4)
                                 {
                                     int value = Asn1.BytesToInteger(item.PrimitiveData);
-                                    candidateVersion = candidateVersion == null ? new Version(value, 0) : new Version(value, candidateVersion.Minor);
+                                    firmwareVersion = firmwareVersion == null ? new Version(value, 0) : new Version(value, firmwareVersion.Minor);
                                     continue;
                                 }
 
                                 if (item.Identifier.Tag == 5)
                                 {
                                     int value = Asn1.BytesToInteger(item.PrimitiveData);
-                                    candidateVersion = candidateVersion == null ? new Version(0, value) : new Version(candidateVersion.Major, value);
+                                    firmwareVersion = firmwareVersion == null ? new Version(0, value) : new Version(firmwareVersion.Major, value);
                                     continue;
                                 }
 
                                 if (item.Identifier.Tag == 6)
                                 {
-                                    type = Asn1.BytesToString(item.PrimitiveData);
+                                    hardwareIdentifier = Asn1.BytesToString(item.PrimitiveData);
                                     continue;
                                 }
 
                                 if (item.Identifier.Tag == 7)
                                 {
-                                    firmwareVersion = Asn1.BytesToString(item.PrimitiveData);
+                                    hardwareVersion = Asn1.BytesToString(item.PrimitiveData);
                                     continue;
                                 }
 
@@ -409,9 +409,9 @@ namespace ralreVan
             {
             }
 
-            if (serial != null || candidateVersion != null)
+            if (serial != null || firmwareVersion != null)
             {
-                result = new DeviceInformation(serial, type, firmwareVersion, candidateVersion);
+                result = new DeviceInformation(serial, hardwareIdentifier, hardwareVersion, firmwareVersion);
                 return true;
             }
 
@@ -441,8 +441,8 @@ namespace ralreVan
                                 if (item.Identifier.Tag == 23)
                                 {
                                     int ordinal = 0;
-                                    ComponentState[] states = null;
-                                    ComponentState[] finalState = null;
+                                    ComponentState[] sources = null;
+                                    ComponentState[] sensors = null;
 
                                     foreach (Tlv state in item.Children)
                                     {
@@ -452,25 +452,25 @@ namespace ralreVan
                                         }
                                         else if (state.Identifier.Tag == 1)
                                         {
-                                            states = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Open, states);
+                                            sources = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Open, sources);
                                         }
                                         else if (state.Identifier.Tag == 2)
                                         {
-                                            states = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Short, states);
+                                            sources = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Short, sources);
                                         }
                                         else if (state.Identifier.Tag == 3)
                                         {
-                                            finalState = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Open, finalState);
+                                            sensors = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Open, sensors);
                                         }
                                         else if (state.Identifier.Tag == 4)
                                         {
-                                            finalState = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Short, finalState);
+                                            sensors = Asn1.ToStateArray(state.PrimitiveData, ComponentState.Short, sensors);
                                         }
                                     }
 
-                                    if (states != null && finalState != null)
+                                    if (sources != null && sensors != null)
                                     {
-                                        statesList.Add(new AsicComponentStates(ordinal, states, finalState));
+                                        statesList.Add(new AsicComponentStates(ordinal, sources, sensors));
                                     }
                                 }
                             }
