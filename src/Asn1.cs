@@ -32,7 +32,7 @@ namespace ralreVan
                 if (position >= bufferLength) { return null; }
 
                 byte firstOctet = buffer[position++];
-                Class @class = (Class)(byte)(firstOctet >> 6);
+                Class @class = (Class)(firstOctet >> 6);
                 bool isPrimitive = (firstOctet & 32) == 0;
                 int tag = firstOctet & 31;
 
@@ -172,7 +172,7 @@ namespace ralreVan
 
             public static string DeserializeString(byte[] data)
             {
-                return new ASCIIEncoding().GetString(data.ToArray());
+                return new ASCIIEncoding().GetString(data);
             }
 
             public static Tlv Deserialize(byte[] buffer)
@@ -295,7 +295,7 @@ namespace ralreVan
                     return len;
                 }
 
-                byte extraBytesCount = (byte)(len & -129);
+                byte extraBytesCount = (byte)(len & 127);
                 len = 0;
 
                 for (int i = 0; i < extraBytesCount; i++)
@@ -542,7 +542,7 @@ namespace ralreVan
             }
 
             var list = new List<bool>();
-            var lastBits = (int)bytes[0];
+            var unusedBits = bytes[0];
 
             for (var i = 1; i < bytes.Length; i++)
             {
@@ -554,7 +554,7 @@ namespace ralreVan
                 }
             }
 
-            list.RemoveRange(list.Count - lastBits, lastBits);
+            list.RemoveRange(list.Count - unusedBits, unusedBits);
             return list.ToArray();
         }
 
