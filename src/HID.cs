@@ -42,7 +42,7 @@ namespace ralreVan
             public Int16 numberInputValueCaps;
             public Int16 numberInputDataIndices;
             public Int16 numberOutputButtonCaps;
-            public Int16 nNmberOutputValueCaps;
+            public Int16 numberOutputValueCaps;
             public Int16 numberOutputDataIndices;
             public Int16 numberFeatureButtonCaps;
             public Int16 numberFeatureValueCaps;

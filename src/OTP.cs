@@ -399,10 +399,10 @@ namespace ralreVan
 
                     public bool TryFind(string id, out IOtpMemoryField result)
                     {
-                        Field text;
-                        if (UniqueFields.TryFind(this.fields, id, out text))
+                        Field match;
+                        if (UniqueFields.TryFind(this.fields, id, out match))
                         {
-                            result = text;
+                            result = match;
                             return true;
                         }
 

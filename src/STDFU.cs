@@ -197,7 +197,7 @@ namespace ralreVan
                 GetStatus(ref status);
                 while (status.state != STDFU.STATE_DFU_IDLE)
                 {
-                    System.Threading.Thread.Sleep((int)status.pollTimeout[0]);
+                    System.Threading.Thread.Sleep(status.pollTimeout[0]);
                     ClrStatus();
                     if (!GetStatus(ref status))
                     {

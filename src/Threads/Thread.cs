@@ -277,7 +277,7 @@ namespace Threads
                 return false;
             }
 
-            return !(System.Threading.WaitHandle.WaitAny(events, millisecondsTimeout) == 258);
+            return WaitHandle.WaitAny(events, millisecondsTimeout) != WaitHandle.WaitTimeout;
         }
 
         private ManualResetEvent doneEvent;
