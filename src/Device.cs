@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace ralreVan
 {
@@ -57,14 +58,14 @@ namespace ralreVan
         /// </summary>
         public bool GetSerialNumber(out string result)
         {
-            return GetSerialNumber(-1, out result);
+            return GetSerialNumber(Timeout.Infinite, out result);
         }
         /// <summary>
         /// Gets the serial number of a device.
         /// </summary>
         public bool GetSerialNumber(out string result, out ErrorCode errorCode)
         {
-            return GetSerialNumber(-1, out result, out errorCode);
+            return GetSerialNumber(Timeout.Infinite, out result, out errorCode);
         }
         /// <summary>
         /// Gets the serial number of a device.
@@ -86,14 +87,14 @@ namespace ralreVan
         /// </summary>
         public bool GetFirmwareVersion(out Version result)
         {
-            return GetFirmwareVersion(-1, out result);
+            return GetFirmwareVersion(Timeout.Infinite, out result);
         }
         /// <summary>
         /// Gets the firmware version of a device.
         /// </summary>
         public bool GetFirmwareVersion(out Version result, out ErrorCode errorCode)
         {
-            return GetFirmwareVersion(-1, out result, out errorCode);
+            return GetFirmwareVersion(Timeout.Infinite, out result, out errorCode);
         }
         /// <summary>
         /// Gets the firmware version of a device.
@@ -115,14 +116,14 @@ namespace ralreVan
         /// </summary>
         public bool GetMcuInformation(out DeviceInformation result)
         {
-            return GetMcuInformation(-1, out result);
+            return GetMcuInformation(Timeout.Infinite, out result);
         }
         /// <summary>
         /// Gets the device information of an MCU device.
         /// </summary>
         public bool GetMcuInformation(out DeviceInformation result, out ErrorCode errorCode)
         {
-            return GetMcuInformation(-1, out result, out errorCode);
+            return GetMcuInformation(Timeout.Infinite, out result, out errorCode);
         }
         /// <summary>
         /// Gets the device information of an MCU device.
@@ -152,7 +153,7 @@ namespace ralreVan
         /// </summary>
         public bool ReadOtpMemory(out IOtpMemory memory, out ErrorCode errorCode)
         {
-            return ReadOtpMemory(-1, out memory, out errorCode);
+            return ReadOtpMemory(Timeout.Infinite, out memory, out errorCode);
         }
         /// <summary>
         /// Read the entire OTP memory of an ASIC device.
@@ -182,7 +183,7 @@ namespace ralreVan
         /// </summary>
         public bool WriteOtpMemory(string filePath, out ErrorCode errorCode)
         {
-            return WriteOtpMemory(-1, filePath, out errorCode);
+            return WriteOtpMemory(Timeout.Infinite, filePath, out errorCode);
         }
         /// <summary>
         /// Write binary data in Intel Hex Format to the OTP memory of an ASIC device.
@@ -212,7 +213,7 @@ namespace ralreVan
         /// </summary>
         public bool WriteOtpMemory(byte[] fileBytes, out ErrorCode errorCode)
         {
-            return WriteOtpMemory(-1, fileBytes, out errorCode);
+            return WriteOtpMemory(Timeout.Infinite, fileBytes, out errorCode);
         }
         /// <summary>
         /// Write binary data in Intel Hex Format to the OTP memory of an ASIC device.
@@ -234,14 +235,14 @@ namespace ralreVan
         /// </summary>
         public bool ValidateComponents(out IAsicComponentStates[] result)
         {
-            return ValidateComponents(-1, out result);
+            return ValidateComponents(Timeout.Infinite, out result);
         }
         /// <summary>
         /// Validate all components of the ralreVan module.
         /// </summary>
         public bool ValidateComponents(out IAsicComponentStates[] result, out ErrorCode errorCode)
         {
-            return ValidateComponents(-1, out result, out errorCode);
+            return ValidateComponents(Timeout.Infinite, out result, out errorCode);
         }
         /// <summary>
         /// Validate all components of the ralreVan module.
@@ -263,14 +264,14 @@ namespace ralreVan
         /// </summary>
         public bool EnterDfu()
         {
-            return EnterDfu(-1);
+            return EnterDfu(Timeout.Infinite);
         }
         /// <summary>
         /// Commands a device into Device Firmware Upgrade (DFU) mode.
         /// </summary>
         public bool EnterDfu(out ErrorCode errorCode)
         {
-            return EnterDfu(-1, out errorCode);
+            return EnterDfu(Timeout.Infinite, out errorCode);
         }
         /// <summary>
         /// Commands a device into Device Firmware Upgrade (DFU) mode.
@@ -293,14 +294,14 @@ namespace ralreVan
         /// </summary>
         public bool LeaveDfu()
         {
-            return LeaveDfu(-1);
+            return LeaveDfu(Timeout.Infinite);
         }
         /// <summary>
         /// Reboots the device back into normal mode.
         /// </summary>
         public bool LeaveDfu(out ErrorCode errorCode)
         {
-            return LeaveDfu(-1, out errorCode);
+            return LeaveDfu(Timeout.Infinite, out errorCode);
         }
         /// <summary>
         /// Reboots the device back into normal mode.
@@ -320,19 +321,19 @@ namespace ralreVan
 
         public bool DownloadFirmware(string filePath)
         {
-            return DownloadFirmware(-1, filePath);
+            return DownloadFirmware(Timeout.Infinite, filePath);
         }
         public bool DownloadFirmware(string filePath, out ErrorCode errorCode)
         {
-            return DownloadFirmware(-1, filePath, out errorCode);
+            return DownloadFirmware(Timeout.Infinite, filePath, out errorCode);
         }
         public bool DownloadFirmware(string filePath, ProgressEventHandler eventHandler)
         {
-            return DownloadFirmware(-1, filePath, eventHandler);
+            return DownloadFirmware(Timeout.Infinite, filePath, eventHandler);
         }
         public bool DownloadFirmware(string filePath, ProgressEventHandler eventHandler, out ErrorCode errorCode)
         {
-            return DownloadFirmware(-1, filePath, eventHandler, out errorCode);
+            return DownloadFirmware(Timeout.Infinite, filePath, eventHandler, out errorCode);
         }
         public bool DownloadFirmware(int millisecondsTimeout, string filePath)
         {
@@ -355,19 +356,19 @@ namespace ralreVan
 
         public bool DownloadFirmware(byte[] fileBytes)
         {
-            return DownloadFirmware(-1, fileBytes);
+            return DownloadFirmware(Timeout.Infinite, fileBytes);
         }
         public bool DownloadFirmware(byte[] fileBytes, out ErrorCode errorCode)
         {
-            return DownloadFirmware(-1, fileBytes, out errorCode);
+            return DownloadFirmware(Timeout.Infinite, fileBytes, out errorCode);
         }
         public bool DownloadFirmware(byte[] fileBytes, ProgressEventHandler eventHandler)
         {
-            return DownloadFirmware(-1, fileBytes, eventHandler);
+            return DownloadFirmware(Timeout.Infinite, fileBytes, eventHandler);
         }
         public bool DownloadFirmware(byte[] fileBytes, ProgressEventHandler eventHandler, out ErrorCode errorCode)
         {
-            return DownloadFirmware(-1, fileBytes, eventHandler, out errorCode);
+            return DownloadFirmware(Timeout.Infinite, fileBytes, eventHandler, out errorCode);
         }
         public bool DownloadFirmware(int millisecondsTimeout, byte[] fileBytes)
         {

@@ -195,7 +195,7 @@ namespace ralreVan
         }
 
         /// <summary>
-        /// Runs <paramref name="work"/> on a worker thread; it is aborted with <see cref="ErrorCode.Timeout"/> when <paramref name="millisecondsTimeout"/> runs out (-1: no limit).
+        /// Runs <paramref name="work"/> on a worker thread; it is aborted with <see cref="ErrorCode.Timeout"/> when <paramref name="millisecondsTimeout"/> runs out (<see cref="System.Threading.Timeout.Infinite"/>: no limit).
         /// </summary>
         private static bool Run(int millisecondsTimeout, Func<ErrorCode> work, out ErrorCode errorCode)
         {

@@ -135,7 +135,7 @@ namespace Threads
 
         public static void WaitAny(IEnumerable<Thread> threads)
         {
-            Thread.WaitAny(threads, -1);
+            Thread.WaitAny(threads, Timeout.Infinite);
         }
 
         public static bool WaitAny(IEnumerable<Thread> threads, int millisecondsTimeout)
@@ -145,7 +145,7 @@ namespace Threads
 
         public static void WaitAny(IEnumerable<Thread> threads, WaitHandle cancelEvent)
         {
-            Thread.WaitAny(threads, cancelEvent, -1);
+            Thread.WaitAny(threads, cancelEvent, Timeout.Infinite);
         }
 
         public static bool WaitAny(IEnumerable<Thread> threads, WaitHandle cancelEvent, int millisecondsTimeout)
@@ -155,7 +155,7 @@ namespace Threads
 
         public static void WaitAll(IEnumerable<Thread> threads)
         {
-            Thread.WaitAll(threads, -1);
+            Thread.WaitAll(threads, Timeout.Infinite);
         }
 
         public static bool WaitAll(IEnumerable<Thread> threads, int millisecondsTimeout)
@@ -167,7 +167,7 @@ namespace Threads
                 return true;
             }
 
-            if (millisecondsTimeout == -1)
+            if (millisecondsTimeout == Timeout.Infinite)
             {
                 foreach (var e in events)
                 {

@@ -61,7 +61,7 @@ namespace Threads
 
         public void WaitAny(out IEnumerable<Thread> result)
         {
-            this.WaitAny(-1, out result);
+            this.WaitAny(Timeout.Infinite, out result);
         }
 
         public bool WaitAny(int millisecondsTimeout)
@@ -94,7 +94,7 @@ namespace Threads
 
         public void WaitAll(out IEnumerable<Thread> result)
         {
-            this.WaitAll(-1, out result);
+            this.WaitAll(Timeout.Infinite, out result);
         }
 
         public bool WaitAll(int millisecondsTimeout)
