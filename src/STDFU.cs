@@ -44,7 +44,7 @@ namespace ralreVan
         public const byte STATE_DETACH = 1;
         public const byte STATE_DFU_IDLE = 2;
         public const byte STATE_DFU_DOWNLOAD_SYNC = 3;
-        public const byte STATE_DFU_DOWNLOAD_BUS = 4;
+        public const byte STATE_DFU_DOWNLOAD_BUSY = 4;
         public const byte STATE_DFU_DOWNLOAD_IDLE = 5;
         public const byte STATE_DFU_MANIFEST_SYNC = 6;
         public const byte STATE_DFU_MANIFEST = 7;
