@@ -54,6 +54,9 @@ namespace ralreVan
         public const byte STATE_DFU_UPLOAD_SYNC = 145;
         public const byte STATE_DFU_UPLOAD_BUSY = 146;
 
+        public const byte EraseCommand = 0x41;
+        public const byte SetAddressCommand = 0x21;
+
         public sealed class Connection : IUSBConnection
         {
             public Connection()
@@ -230,7 +233,7 @@ namespace ralreVan
 
             public bool Detach(uint address)
             {
-                if (!Send(0x21, address)) { return false; }
+                if (!Send(SetAddressCommand, address)) { return false; }
                 if (!Dnload(new byte[0])) { return false; }
                 WaitUntilIdle();
                 return true;

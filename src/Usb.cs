@@ -152,12 +152,12 @@ namespace ralreVan
                 int blocks = (fileBytes.Length + BlockSize - 1) / BlockSize;
                 for (int page = 0; page < blocks; page++)
                 {
-                    if (!connection.Send(EraseCommand, (uint)(FlashAddress + page * BlockSize)))
+                    if (!connection.Send(STDFU.EraseCommand, (uint)(FlashAddress + page * BlockSize)))
                     {
                         return ErrorCode.EraseFailure;
                     }
                 }
-                if (!connection.Send(SetAddressCommand, FlashAddress))
+                if (!connection.Send(STDFU.SetAddressCommand, FlashAddress))
                 {
                     return ErrorCode.SendFailure;
                 }
@@ -351,8 +351,6 @@ namespace ralreVan
         private const byte ReadOtpReportId = 0x03;
         private const byte WriteOtpReportId = 0x04;
         private const byte EnterDfuReportId = 0x05;
-        private const byte EraseCommand = 0x41;
-        private const byte SetAddressCommand = 0x21;
         private const uint FlashAddress = 0x08000000;
         private const int BlockSize = 2048;
     }
