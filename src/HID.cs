@@ -106,7 +106,7 @@ namespace ralreVan
                     buffer.WriteByte(OffsetReportId, reportId);
                     buffer.WriteByte(OffsetReportSize, (byte)sendBytes);
                     buffer.WriteBytes(OffsetReportData, data, sentBytes, sendBytes);
-                    buffer.WriteBytes(OffsetReportData + sendBytes, (byte)0x00, reportSize - sendBytes);
+                    buffer.WriteBytes(OffsetReportData + sendBytes, 0x00, reportSize - sendBytes);
                     if (!HidD_SetFeature(handle, buffer.Handle, (uint)reportByteLength)) { return false; }
                     sentBytes += sendBytes;
                 } while (sentBytes < data.Length);
@@ -121,7 +121,7 @@ namespace ralreVan
             {
                 List<byte> bytes = new List<byte>();
                 buffer.WriteByte(OffsetReportId, reportId);
-                buffer.WriteBytes(OffsetReportSize, (byte)0x00, reportByteLength);
+                buffer.WriteBytes(OffsetReportSize, 0x00, reportByteLength);
                 while (HidD_GetFeature(handle, buffer.Handle, (uint)reportByteLength))
                 {
                     int byteCount = buffer.ReadByte(OffsetReportSize);

@@ -80,7 +80,6 @@ namespace Threads
                 {
                     return true;
                 }
-                continue;
             }
             result = ThreadQueue.empty;
             return false;
