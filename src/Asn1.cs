@@ -34,9 +34,9 @@ namespace ralreVan
                 byte firstOctet = buffer[position++];
                 Class @class = (Class)(firstOctet >> 6);
                 bool isPrimitive = (firstOctet & 32) == 0;
-                int tag = firstOctet & 31;
+                int tag = firstOctet & (int)TagRange.Low;
 
-                if (tag == 31)
+                if (tag == (int)TagRange.Low)
                 {
                     tag = 0;
 
@@ -61,7 +61,7 @@ namespace ralreVan
             {
                 byte firstOctet = (byte)(((byte)(this.Class) << 6) | (this.IsConstructed ? 1 : 0) << 5);
 
-                if (this.Tag < 31)
+                if (this.Tag < (int)TagRange.Low)
                 {
                     firstOctet |= (byte)this.Tag;
                     buffer[position++] = firstOctet;
@@ -69,7 +69,7 @@ namespace ralreVan
                 }
 
                 int tag = this.Tag;
-                firstOctet |= 31;
+                firstOctet |= (byte)TagRange.Low;
                 buffer[position++] = firstOctet;
                 List<byte> extra = new List<byte>();
 
