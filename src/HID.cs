@@ -98,7 +98,7 @@ namespace ralreVan
             }
             public bool WriteReport(byte reportId, byte[] data)
             {
-                int reportSize = reportByteLength - 2;
+                int reportSize = reportByteLength - OffsetReportData;
                 int sentBytes = 0;
                 do
                 {
