@@ -527,7 +527,7 @@ namespace ralreVan
 
                 for (var i = 0; i < states.Length; i++)
                 {
-                    states[i] = previousStates[i] | (bits[i] ? state : 0);
+                    states[i] = previousStates[i] | (bits[i] ? state : ComponentState.None);
                 }
 
                 return states;
